@@ -1,6 +1,6 @@
 using System.ComponentModel; using System.Runtime.InteropServices; using System.Text.Json; using MiRouter.Core; using Microsoft.Win32;
 static class Program{static int Main(string[] args){if(args.Length!=2||(args[0]is not("verify" or "prepare" or "finish" or "remove" or "inspect"))) return 2;var root=Path.GetFullPath(args[1]);var service=Path.Combine(root,"Service","MiRouter.FilterService.exe");try{if(args[0]=="verify")return Verify(root);
-using var key=Registry.LocalMachine.OpenSubKey(Path.Combine("SYSTEM","CurrentControlSet","Services","SOLVOZATrafficFilter"));var image=key?.GetValue("ImagePath") as string;var expected=image=="+servicePath+";
+using var key=Registry.LocalMachine.OpenSubKey(Path.Combine("SYSTEM","CurrentControlSet","Services","SOLVOZATrafficFilter"));var image=key?.GetValue("ImagePath") as string;var expected=image==$"\"{service}\"";
 if(args[0]=="inspect"){Console.WriteLine(JsonSerializer.Serialize(new{ImagePath=$"\"{service}\"",CurrentImagePath=image,OwnedByThisFolder=expected,Exists=key is not null}));return 0;}
 if(image is not null&&!string.Equals(Environment.ExpandEnvironmentVariables(image).Trim('"'),service,StringComparison.OrdinalIgnoreCase)){
 if(!expected||ReleaseVerifier.Verify(root).Result!="PASS")throw new InvalidOperationException("El servicio pertenece a otra carpeta; no se ha modificado.");}
