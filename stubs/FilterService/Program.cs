@@ -48,7 +48,7 @@ string Handle(string line)
         var active = controls.GetValueOrDefault(ip) ?? [];
         object? result = (string?)request["command"] switch
         {
-            "observe" => observing = true,
+            "observe" => Observe(),
             "start" => filtering = true,
             "stop" => Stop(),
             "health" => new { Attached = filtering && (blocked.Contains(ip) || active.Count > 0 || limits.ContainsKey(ip)), DownMbps = (double?)null, UpMbps = (double?)null },
@@ -63,6 +63,12 @@ string Handle(string line)
         return JsonSerializer.Serialize(new { result });
     }
     catch (Exception exception) { return JsonSerializer.Serialize(new { error = exception.Message }); }
+}
+
+bool Observe()
+{
+    if (!observing) Console.WriteLine("Observando la red de la zona Wi-Fi.");
+    return observing = true;
 }
 
 bool RequireFiltering(bool on) => !on || filtering ? true : throw new InvalidOperationException("El filtro está apagado: inícialo antes de activar un control.");

@@ -41,7 +41,10 @@ public partial class MainWindow : Window
     private void SelectDevice(object sender, MouseButtonEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: DeviceViewModel device } && DataContext is MainViewModel viewModel)
+        {
             viewModel.SelectedDevice = device;
+            if (e.ClickCount == 2) new DeviceWindow(device) { Owner = this }.Show();
+        }
     }
 
     private void Name_KeyDown(object sender, KeyEventArgs e)
