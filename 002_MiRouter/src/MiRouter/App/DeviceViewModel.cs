@@ -12,7 +12,7 @@ public sealed class DeviceViewModel : ObservableObject
     private readonly IEngine _engine;
     private readonly Func<Task> _refresh;
     private string _displayName, _ip, _limitText = "";
-    private bool _blocked, _filterAttached;
+    private bool _blocked, _filterAttached, _isSelected;
     private double? _speedLimit;
     private string? _error;
 
@@ -47,6 +47,7 @@ public sealed class DeviceViewModel : ObservableObject
     public double? SpeedLimit { get => _speedLimit; private set { if (SetProperty(ref _speedLimit, value)) LimitText = value?.ToString() ?? ""; } }
     public string LimitText { get => _limitText; set => SetProperty(ref _limitText, value); }
     public string? Error { get => _error; private set => SetProperty(ref _error, value); }
+    public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
     public bool HasActiveFilters => Blocked || Controls.Any(control => control.On);
     public ObservableCollection<ControlSwitch> Controls { get; } = [];
     public List<TrafficPoint> TrafficHistory { get; } = [];

@@ -14,7 +14,7 @@ public sealed class GalaxyBackdrop : FrameworkElement {
  /// ThemeManager.Changed is static, so it is detached on Unloaded; otherwise the static event would
  /// keep this element alive.
  /// </summary>
- public GalaxyBackdrop(){IsHitTestVisible=false;Loaded+=(_,_)=>{_window=Window.GetWindow(this);if(_window!=null)_window.PreviewMouseMove+=Move;ThemeManager.Changed+=Refresh;};Unloaded+=(_,_)=>{if(_window!=null)_window.PreviewMouseMove-=Move;_window=null;ThemeManager.Changed-=Refresh;};}
+ public GalaxyBackdrop(){IsHitTestVisible=false;Loaded+=(_,_)=>{_window=Window.GetWindow(this);if(_window!=null)_window.PreviewMouseMove+=Move;ThemeManager.Changed+=Refresh;CompositionTarget.Rendering+=Frame;};Unloaded+=(_,_)=>{if(_window!=null)_window.PreviewMouseMove-=Move;_window=null;ThemeManager.Changed-=Refresh;CompositionTarget.Rendering-=Frame;};}
  public void PreviewPointer(Point p){_pointer=p;InvalidateVisual();}
  void Refresh()=>InvalidateVisual();
  /// <summary>
@@ -31,7 +31,7 @@ public sealed class GalaxyBackdrop : FrameworkElement {
  /// The clip pushed here is popped by the last Pop at the end of OnRender; every other Push is
  /// paired locally.
  /// </summary>
- protected override void OnRender(DrawingContext dc) { if(!AlwaysVisible&&ThemeManager.Current=="Los Santos")return; double width=ActualWidth, height=ActualHeight; if(width<1||height<1)return; double time=PreviewSeconds??0; dc.PushClip(new RectangleGeometry(new(0,0,width,height)));
+ protected override void OnRender(DrawingContext dc) { if(!AlwaysVisible&&ThemeManager.Current=="Los Santos")return; double width=ActualWidth, height=ActualHeight; if(width<1||height<1)return; double time=PreviewSeconds??_clock.Elapsed.TotalSeconds; dc.PushClip(new RectangleGeometry(new(0,0,width,height)));
  // Cover-fit plus 8% overscan so the parallax shift cannot expose an edge, e.g. 1200x800 over
  // 1920x1080: max(0.625, 0.741)*1.08 = 0.8.
  if(!AlwaysVisible){var image=SpaceAssets.Galaxy;double scale=Math.Max(width/image.PixelWidth,height/image.PixelHeight)*1.08;double aw=image.PixelWidth*scale,ah=image.PixelHeight*scale;double px=(_pointer.X-.5)*16+Math.Sin(time*.016)*5,py=(_pointer.Y-.5)*10+Math.Cos(time*.012)*3;dc.PushOpacity(.72);dc.DrawImage(image,new((width-aw)/2+px,(height-ah)/2+py,aw,ah));dc.Pop();}

@@ -26,7 +26,20 @@ public sealed class MainViewModel : ObservableObject
     }
 
     public ObservableCollection<DeviceViewModel> Devices { get; } = [];
-    public DeviceViewModel? SelectedDevice { get => _selectedDevice; set => SetProperty(ref _selectedDevice, value); }
+    public DeviceViewModel? SelectedDevice
+    {
+        get => _selectedDevice;
+        set
+        {
+            if (_selectedDevice != null) _selectedDevice.IsSelected = false;
+            if (SetProperty(ref _selectedDevice, value) && value != null) value.IsSelected = true;
+        }
+    }
+
+    /// <summary>
+    /// Consoles that are blocked or have a control on while the filter is not attached to them.
+    /// </summary>
+    public IReadOnlyList<DeviceViewModel> Incidents => Devices.Where(device => device.HasActiveFilters && !device.FilterAttached).ToList();
     public bool HasActiveFilters { get => _hasActiveFilters; private set => SetProperty(ref _hasActiveFilters, value); }
 
     /// <summary>
@@ -60,6 +73,7 @@ public sealed class MainViewModel : ObservableObject
                 if (!Devices.Contains(device)) Devices.Add(device);
             }
             HasActiveFilters = Devices.Any(device => device.HasActiveFilters);
+            OnPropertyChanged(nameof(Incidents));
         }
         catch { }
         finally { _refreshing = false; }

@@ -59,4 +59,7 @@ public partial class MainWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e)
         => new SettingsWindow { Owner = this, DataContext = DataContext }.ShowDialog();
+
+    private void Incidents_Click(object sender, RoutedEventArgs e)
+        => new IncidentWindow((MainViewModel)DataContext) { Owner = this }.Show();
 }

@@ -32,6 +32,7 @@ public sealed class SpaceInteraction : FrameworkElement
         if (_window == null) return;
         _window.PreviewMouseMove += Move;
         _window.MouseLeave += Leave;
+        _window.PreviewMouseLeftButtonDown += Click;
         // Rendering fires every frame and is a static event, so it must be removed in Detach or it
         // keeps this element alive.
         CompositionTarget.Rendering += Frame;
@@ -40,7 +41,7 @@ public sealed class SpaceInteraction : FrameworkElement
     }
     private void Detach(object s, RoutedEventArgs e)
     {
-        if (_window != null) { _window.PreviewMouseMove -= Move; _window.MouseLeave -= Leave; }
+        if (_window != null) { _window.PreviewMouseMove -= Move; _window.MouseLeave -= Leave; _window.PreviewMouseLeftButtonDown -= Click; }
         // Undoes every subscription made in Attach and drops pending bursts and trail points.
         _window = null; CompositionTarget.Rendering -= Frame; ThemeManager.Changed -= Refresh;
         _bursts.Clear(); _trail.Clear();
