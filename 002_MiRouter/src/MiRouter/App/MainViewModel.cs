@@ -31,8 +31,10 @@ public sealed class MainViewModel : ObservableObject
         get => _selectedDevice;
         set
         {
-            if (_selectedDevice != null) _selectedDevice.IsSelected = false;
-            if (SetProperty(ref _selectedDevice, value) && value != null) value.IsSelected = true;
+            var previous = _selectedDevice;
+            if (!SetProperty(ref _selectedDevice, value)) return;
+            if (previous != null) previous.IsSelected = false;
+            if (value != null) value.IsSelected = true;
         }
     }
 
