@@ -17,6 +17,8 @@ public sealed record HotspotStatus(HotspotState State, string? Ssid, int ClientC
 /// </summary>
 public sealed class HotspotService
 {
+    private const string NoInternet = "No hay una conexión a Internet que compartir.";
+
     private static NetworkOperatorTetheringManager? Manager()
         => NetworkInformation.GetInternetConnectionProfile() is { } profile
             ? NetworkOperatorTetheringManager.CreateFromConnectionProfile(profile)
@@ -30,7 +32,7 @@ public sealed class HotspotService
     public Task<HotspotStatus> GetStatusAsync() => Task.Run(() =>
     {
         if (Manager() is not { } manager)
-            return new HotspotStatus(HotspotState.Unavailable, null, 0, "No hay una conexión a Internet que compartir.", []);
+            return new HotspotStatus(HotspotState.Unavailable, null, 0, NoInternet, []);
         var clients = manager.GetTetheringClients().Select(client => new HotspotClient(client.MacAddress,
             client.HostNames.FirstOrDefault(host => host.Type == HostNameType.Ipv4)?.CanonicalName,
             client.HostNames.FirstOrDefault(host => host.Type == HostNameType.DomainName)?.DisplayName)).ToList();
@@ -53,7 +55,7 @@ public sealed class HotspotService
     {
         if (string.IsNullOrWhiteSpace(ssid)) throw new InvalidOperationException("Escribe el nombre de la red Wi-Fi.");
         if (password.Length < 8) throw new InvalidOperationException("La contraseña Wi-Fi necesita al menos 8 caracteres.");
-        var manager = Manager() ?? throw new InvalidOperationException("No hay una conexión a Internet que compartir.");
+        var manager = Manager() ?? throw new InvalidOperationException(NoInternet);
         try
         {
             var current = manager.GetCurrentAccessPointConfiguration();
