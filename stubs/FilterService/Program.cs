@@ -14,15 +14,23 @@ var limits = new Dictionary<string, double>();
 bool observing = false, filtering = false;
 
 var gate = new object();
-// Several instances listen at once, so the pipe always has a listener while one of them serves.
-await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Listen()));
-
-async Task Listen()
+// The next listener is made before a connection is served: on Linux, a pipe whose last listener
+// closes drops the connections still waiting on it.
+var listener = Listener();
+while (true)
 {
-    while (true)
+    await listener.WaitForConnectionAsync();
+    var connected = listener;
+    listener = Listener();
+    _ = Serve(connected);
+}
+
+NamedPipeServerStream Listener() => new(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+async Task Serve(NamedPipeServerStream pipe)
+{
+    await using (pipe)
     {
-        await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        await pipe.WaitForConnectionAsync();
         try
         {
             using var reader = new StreamReader(pipe);
