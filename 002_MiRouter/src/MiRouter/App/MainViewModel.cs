@@ -15,7 +15,7 @@ public sealed class MainViewModel : ObservableObject
     private readonly Dictionary<string, DeviceViewModel> _known = new(StringComparer.OrdinalIgnoreCase);
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private DeviceViewModel? _selectedDevice;
-    private bool _hasActiveFilters, _refreshing, _observing;
+    private bool _refreshing, _observing;
 
     public MainViewModel(IEngine engine, HotspotService hotspot)
     {
@@ -42,7 +42,7 @@ public sealed class MainViewModel : ObservableObject
     /// Consoles that are blocked or have a control on while the filter is not attached to them.
     /// </summary>
     public IReadOnlyList<DeviceViewModel> Incidents => Devices.Where(device => device.HasActiveFilters && !device.FilterAttached).ToList();
-    public bool HasActiveFilters { get => _hasActiveFilters; private set => SetProperty(ref _hasActiveFilters, value); }
+    public bool HasActiveFilters => Devices.Any(device => device.HasActiveFilters);
 
     /// <summary>
     /// A timed refresh is skipped while another runs; a forced one always runs. Everything is read
@@ -74,7 +74,7 @@ public sealed class MainViewModel : ObservableObject
                 device.Update(ip, blocked.Contains(ip), controls, limit, health);
                 if (!Devices.Contains(device)) Devices.Add(device);
             }
-            HasActiveFilters = Devices.Any(device => device.HasActiveFilters);
+            OnPropertyChanged(nameof(HasActiveFilters));
             OnPropertyChanged(nameof(Incidents));
         }
         catch { }
