@@ -32,6 +32,8 @@ public sealed class SpaceInteraction : FrameworkElement
         if (_window == null) return;
         _window.PreviewMouseMove += Move;
         _window.MouseLeave += Leave;
+        // The overlay takes no clicks itself, so they are watched on the window; the preview event
+        // still arrives when a button handles the click.
         _window.PreviewMouseLeftButtonDown += Click;
         // Rendering fires every frame and is a static event, so it must be removed in Detach or it
         // keeps this element alive.
