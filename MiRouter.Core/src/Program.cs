@@ -1,9 +1,9 @@
 using System.ComponentModel; using System.Runtime.InteropServices; using System.Text.Json; using MiRouter.Core; using Microsoft.Win32;
 static class Program{static int Main(string[] args){if(args.Length!=2||(args[0]is not("verify" or "prepare" or "finish" or "remove" or "inspect"))) return 2;var root=Path.GetFullPath(args[1]);var service=Path.Combine(root,"Service","MiRouter.FilterService.exe");try{if(args[0]=="verify")return Verify(root);
-using var key=Registry.LocalMachine.OpenSubKey(Path.Combine("SYSTEM","CurrentControlSet","Services","SOLVOZATrafficFilter"));var image=key?.GetValue("ImagePath") as string;var expected=image==$"\"{service}\"";
-if(args[0]=="inspect"){Console.WriteLine(JsonSerializer.Serialize(new{ImagePath=$"\"{service}\"",CurrentImagePath=image,OwnedByThisFolder=expected,Exists=key is not null}));return 0;}
+using var key=Registry.LocalMachine.OpenSubKey(Path.Combine("SYSTEM","CurrentControlSet","Services","SOLVOZATrafficFilter"));var image=key?.GetValue("ImagePath") as string;var owned=image==$"\"{service}\"";
+if(args[0]=="inspect"){Console.WriteLine(JsonSerializer.Serialize(new{ImagePath=$"\"{service}\"",CurrentImagePath=image,OwnedByThisFolder=owned,Exists=key is not null}));return 0;}
 if(image is not null&&!string.Equals(Environment.ExpandEnvironmentVariables(image).Trim('"'),service,StringComparison.OrdinalIgnoreCase)){
-if(!expected||ReleaseVerifier.Verify(root).Result!="PASS")throw new InvalidOperationException("El servicio pertenece a otra carpeta; no se ha modificado.");}
+if(!owned||ReleaseVerifier.Verify(root).Result!="PASS")throw new InvalidOperationException("El servicio pertenece a otra carpeta; no se ha modificado.");}
 var manager=Native.OpenSCManager(0,0,3);if(manager==0)throw new Win32Exception(Marshal.GetLastWin32Error());try{var svc=Native.OpenService(manager,"SOLVOZATrafficFilter",0xF01FF);
 if(args[0]=="finish"){if(Verify(root)!=0)return 1;if(svc==0)svc=Native.CreateService(manager,"SOLVOZATrafficFilter","SOLVOZA Traffic Filter",0xF01FF,16,2,1,$"\"{service}\"",null,0,null,null,null);else if(!Native.ChangeServiceConfig(svc,uint.MaxValue,2,uint.MaxValue,$"\"{service}\"",null,0,null,null,null,"SOLVOZA Traffic Filter"))throw new Win32Exception(Marshal.GetLastWin32Error());if(svc==0)throw new Win32Exception(Marshal.GetLastWin32Error());}
 if(svc==0){if(Marshal.GetLastWin32Error()==1060)return 0;throw new Win32Exception(Marshal.GetLastWin32Error());}try{if(args[0]is "prepare" or "remove"){if(!Native.QueryServiceStatus(svc,out var status))throw new Win32Exception(Marshal.GetLastWin32Error());
