@@ -28,7 +28,6 @@ public sealed class OrbitHalo : FrameworkElement
         double w = ActualWidth, h = ActualHeight;
         if (w < 1 || h < 1) return;
         Point center = new(w / 2, h / 2);
-        double phase = _angle;
         var accent = ThemeManager.ColorFor("Accent", Colors.Cyan);
         var pink = ThemeManager.ColorFor("NeonPink", Colors.Magenta);
         for (int ring = 0; ring < 2; ring++)
@@ -40,7 +39,7 @@ public sealed class OrbitHalo : FrameworkElement
             {
                 // The inner ring turns the opposite way at 0.6 of the speed. Every sixth dot is
                 // larger and brighter.
-                double a = i * Math.PI * 2 / 18 + (ring == 0 ? phase : -phase * .6);
+                double a = i * Math.PI * 2 / 18 + (ring == 0 ? _angle : -_angle * .6);
                 Point p = center + new Vector(Math.Cos(a) * rx, Math.Sin(a) * ry);
                 double size = i % 6 == 0 ? 1.7 : .7;
                 var brush = new SolidColorBrush(Color.FromArgb((byte)(i % 6 == 0 ? 215 : 95), accent.R, accent.G, accent.B));
@@ -52,7 +51,7 @@ public sealed class OrbitHalo : FrameworkElement
         {
             // 13 dots step back 0.035 rad from the head. Alpha falls from 220 to 40 (220 - 12*15)
             // and radius from 2.8 to 0.64.
-            double a = phase * 1.5 - t * .035;
+            double a = _angle * 1.5 - t * .035;
             Point p = center + new Vector(Math.Cos(a) * w * .43, Math.Sin(a) * h * .32);
             dc.DrawEllipse(new SolidColorBrush(Color.FromArgb((byte)(220 - t * 15), pink.R, pink.G, pink.B)), null, p, Math.Max(.4, 2.8 - t * .18), Math.Max(.4, 2.8 - t * .18));
         }
