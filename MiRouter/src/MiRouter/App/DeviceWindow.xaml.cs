@@ -7,7 +7,7 @@ public partial class DeviceWindow : Window {
  /// Unsubscribe on close so the view model's event doesn't keep this window alive after it is gone.
  /// </summary>
  public DeviceWindow(DeviceViewModel device){InitializeComponent();_device=device;DataContext=device;UpdateTitle();device.PropertyChanged += Changed;Closed += (_,_)=>device.PropertyChanged -= Changed;}
- void Changed(object sender,System.ComponentModel.PropertyChangedEventArgs e){if(e.PropertyName=="DisplayName")UpdateTitle();}
+ void Changed(object? sender,System.ComponentModel.PropertyChangedEventArgs e){if(e.PropertyName=="DisplayName")UpdateTitle();}
  void UpdateTitle()=>Title="HALLEYCUT · "+_device.DisplayName;
  /// <summary>
  /// A TextBox binding normally commits on focus loss; Enter commits DisplayName at once and drops
